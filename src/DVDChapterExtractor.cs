@@ -7,8 +7,8 @@ namespace MetaFoxGui
     public class DVDChapterExtractor : ChapterExtractor
     {
         /// <summary>
-        /// Takes the first 7 characters of the largest file's name and adds 0.ifo, so VTS_01_5.VOB
-        /// gives VTS_01_0.ifo; an empty folder throws.
+        /// Takes the first 7 characters of the largest file's name and adds 0.IFO, so VTS_01_5.VOB
+        /// gives VTS_01_0.IFO; an empty folder throws.
         /// </summary>
         public override string GetIndexFile(string discPath)
             {
@@ -25,7 +25,7 @@ namespace MetaFoxGui
                         fileName = f.Name;
                     }
                 }
-                return discPath + @"\" + fileName.Substring(0, 7) + @"0.ifo";
+                return discPath + @"\" + fileName.Substring(0, 7) + @"0.IFO";
             }
 
         public override string GetTransportStream(string indexFile)

@@ -1,0 +1,12 @@
+namespace MetaFoxGui
+{
+    /// <summary>
+    /// What MKVMerge muxes: the temp directory, the input with its side streams, or the input alone.
+    /// </summary>
+    internal enum Method
+    {
+        MuxTemp,
+        MuxAll,
+        MuxInput
+    }
+}
