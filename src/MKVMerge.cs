@@ -55,7 +55,7 @@ namespace MetaFoxGui
                         filesInTemp =
                             filesInTemp.OrderByDescending(file => new FileInfo(file).Length).ToArray();
 
-                        if (IH.DiscStream.ChapterCodes != null)
+                        if (IH.DiscStream != null && IH.DiscStream.ChapterCodes != null)
                         {
                             chapters = CreateChapterFile(IH.DiscStream.ChapterCodes, IH.Paths.GetTempDir());
                         }
@@ -69,7 +69,7 @@ namespace MetaFoxGui
 
                         filesInTemp = AddCompression(filesInTemp);
 
-                        if (IH.DiscStream.Languages != null && IH.DiscStream.Languages.Count() > 0)
+                        if (IH.DiscStream != null && IH.DiscStream.Languages != null && IH.DiscStream.Languages.Count() > 0)
                         {
                             filesInTemp = RestoreLanguages(IH, filesInTemp);
                         }
@@ -84,8 +84,9 @@ namespace MetaFoxGui
                                                       estimatedFps +
                                                       " \"" + filesToMux +
                                                       "\"";
-                        // Temp files are opened relative to this directory.
-                        process.StartInfo.WorkingDirectory = IH.Paths.GetTempDir();
+                        // Temp files are opened relative to this directory; Mono cannot change into a
+                        // path that ends in a backslash.
+                        process.StartInfo.WorkingDirectory = IH.Paths.GetTempDir().TrimEnd('\\');
                         break;
                     case Method.MuxAll:
                         filesInTemp = AddCompression(IH.GetAllStreams());
