@@ -20,7 +20,7 @@ namespace MetaFoxGui
             // An empty outputDir means the output goes next to the input file.
             _finalOutputDir = outputDir != String.Empty ?
                               outputDir :
-                              Path.GetDirectoryName(arg);
+                              Path.GetDirectoryName(_originalFileName);
         }
 
         public bool InsufficientSpaceOnTemp { get; set; }

@@ -74,11 +74,14 @@ namespace MetaFoxGui
                     {
                         fileLabel.Text = fileOperations.fileNameEllipsis(job.InputFile.Name);
                     }
-                    if (e.StatusMessage != String.Empty)
+                    if (e.StatusMessage == String.Empty)
+                    {
+                        progressBar.Value = e.Progress;
+                    }
+                    else
                     {
                         statusLabel.Text = e.CurProcessName + ": " + e.StatusMessage.Trim();
                     }
-                    progressBar.Value = e.Progress;
                 });
         }
 

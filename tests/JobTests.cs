@@ -58,9 +58,19 @@ namespace MetaFoxGui.Tests
         }
 
         [Fact]
-        public void AudioFileGoesIntoMka()
+        public void AudioFileGivenByARelativePathGoesIntoMkaBesideIt()
         {
-            Assert.Equal("Done.", Work(Wav("sound.wav")));
+            Wav("sound.wav");
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Dir;
+            try
+            {
+                Assert.Equal("Done.", Work("sound.wav"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
 
             Assert.Contains("audio (PCM)", Identify(PathOf("sound.mka")));
         }
@@ -201,7 +211,7 @@ namespace MetaFoxGui.Tests
         }
 
         [Fact]
-        public void DsmuxWithAnEmptyOutputAfterSevenSecondsReportsMuxFailed()
+        public async Task DsmuxWithAnEmptyOutputAfterSevenSecondsReportsMuxFailed()
         {
             Settings.Default["DSmux"] = true;
             Run("mkfifo", "\"" + PathOf("pipe.srt") + "\"");
@@ -214,7 +224,7 @@ namespace MetaFoxGui.Tests
             Assert.True(muxFailed.WaitOne(20000));
             Run("sh", "-c \": > '" + PathOf("pipe.srt") + "'\"");
 
-            Assert.Equal("Failed: pipe.srt", work.Result);
+            Assert.Equal("Failed: pipe.srt", await work);
             Assert.False(File.Exists(PathOf("pipe.mkv")));
         }
 
