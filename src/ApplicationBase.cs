@@ -19,7 +19,7 @@ namespace MetaFoxGui
             // Redirecting the streams requires UseShellExecute to be false.
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.RedirectStandardError = false;
             process.StartInfo.CreateNoWindow = true;
         }
 
@@ -65,6 +65,25 @@ namespace MetaFoxGui
         /// Returns the tool's exit code, 0 when stopped by the user, or -1 on an exception.
         /// </summary>
         public abstract int Start();
+
+        /// <summary>
+        /// The exit code of the tool's last run, or -1 when no run has ended, as when it failed to
+        /// start.
+        /// </summary>
+        protected int ExitCode
+        {
+            get
+            {
+                try
+                {
+                    return process.ExitCode;
+                }
+                catch (InvalidOperationException)
+                {
+                    return -1;
+                }
+            }
+        }
 
         protected void Close()
         {

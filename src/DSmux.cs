@@ -21,8 +21,8 @@ namespace MetaFoxGui
         }
 
         /// <summary>
-        /// Timer callback: 7 s after start, an empty output file is taken as a hung mux, so Start
-        /// returns 2.
+        /// Timer callback: 7 s after start, an empty output file is taken as a hung mux, so the tool
+        /// is killed and Start returns 2.
         /// </summary>
         public void CheckDSfreeze(Object IH)
         {
@@ -35,6 +35,7 @@ namespace MetaFoxGui
                 {
                     timeOutKill = true;
                     OnApplicationOutput(new ProgressEventArgs("Dsmux", "         Mux Failed"));
+                    process.Kill();
                 }
             }
             catch (Exception)
@@ -44,6 +45,7 @@ namespace MetaFoxGui
 
         public override int Start()
         {
+            System.Threading.Timer t = null;
             try
             {
                 // OutputFile returns the path already quoted, so it goes into the arguments
@@ -56,7 +58,7 @@ namespace MetaFoxGui
 
                 process.Start();
                 // One-shot timer (period -1) for the freeze check.
-                var t = new System.Threading.Timer(CheckDSfreeze, IH, 7000, -1);
+                t = new System.Threading.Timer(CheckDSfreeze, IH, 7000, -1);
 
                 OnApplicationOutput(new ProgressEventArgs("Dsmux", "Initializing..."));
 
@@ -118,8 +120,12 @@ namespace MetaFoxGui
             }
             finally
             {
+                if (t != null)
+                {
+                    t.Dispose();
+                }
                 // A failed or cancelled run removes its partial output.
-                if (process.ExitCode != 0 || ProcessShouldStop.Now)
+                if (ExitCode != 0 || ProcessShouldStop.Now)
                 {
                     DeleteFile(IH.OutputFile.Replace("\"", String.Empty));
                 }

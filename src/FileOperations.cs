@@ -29,9 +29,9 @@ namespace MetaFoxGui
 
             foreach (String arg in args)
             {
-                // A path without an extension is treated as a folder: either a disc structure or a
-                // folder of loose files.
-                if (!Path.HasExtension(arg))
+                // An existing folder, or a path without an extension, is treated as a folder: either
+                // a disc structure or a folder of loose files.
+                if (!Path.HasExtension(arg) || Directory.Exists(arg))
                 {
                     if (Directory.Exists(arg))
                     {
@@ -210,8 +210,8 @@ namespace MetaFoxGui
 
         /// <summary>
         /// Attaches audio and other files to the video whose name they start with, either exactly
-        /// or followed by a dot (movie.mkv takes movie.en.srt but not movie2.srt). Only videos are
-        /// returned.
+        /// or followed by a dot (movie.mkv takes movie.en.srt but not movie2.srt). Only videos,
+        /// transport streams and disc files are returned.
         /// </summary>
         public InputHandler[] IntelligentFilenameChecker(InputHandler[] args)
         {
@@ -225,7 +225,7 @@ namespace MetaFoxGui
                 {
                     sideClips.Add(arg);
                 }
-                else if (arg.Type == MediaType.VIDEO) //Other == Metadatafiles
+                else //Other == Metadatafiles
                 {
                     mainClips.Add(arg);
                 }

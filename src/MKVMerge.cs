@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace MetaFoxGui
 {
     /// <summary>
-    /// Runs mkvmerge in one of three modes: remux the temp directory, merge the input with its side
-    /// streams, or remux the input alone.
+    /// Runs mkvmerge in one of three modes: remux the temp directory with the side streams, merge
+    /// the input with its side streams, or remux the input alone.
     /// </summary>
     internal class MKVMerge : ApplicationBase
     {
@@ -67,7 +67,8 @@ namespace MetaFoxGui
                             estimatedFps = SetEstimatedFps(IH);
                         }
 
-                        filesInTemp = AddCompression(filesInTemp);
+                        // The side streams of the job follow the files that the earlier step wrote.
+                        filesInTemp = AddCompression(filesInTemp.Concat(IH.SubStreams).ToArray());
 
                         if (IH.DiscStream != null && IH.DiscStream.Languages != null && IH.DiscStream.Languages.Count() > 0)
                         {
@@ -196,7 +197,7 @@ namespace MetaFoxGui
             finally
             {
                 // Only a hard error (2) or a cancellation removes the output.
-                if (process.ExitCode == 2 || ProcessShouldStop.Now)
+                if (ExitCode == 2 || ProcessShouldStop.Now)
                 {
                     DeleteFile(IH.OutputFile.Replace("\"", String.Empty));
                 }

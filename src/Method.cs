@@ -1,7 +1,8 @@
 namespace MetaFoxGui
 {
     /// <summary>
-    /// What MKVMerge muxes: the temp directory, the input with its side streams, or the input alone.
+    /// What MKVMerge muxes: the temp directory with the side streams, the input with its side
+    /// streams, or the input alone.
     /// </summary>
     internal enum Method
     {

@@ -91,11 +91,14 @@ namespace MetaFoxGui.Tests
             Directory.CreateDirectory(PathOf("clips"));
             Srt("clips/text.srt");
             Wav("clips/sound.wav");
+            Directory.CreateDirectory(PathOf("Show.S01"));
+            Srt("Show.S01/episode.srt");
 
-            Assert.Equal("Done.", Work(PathOf("clips")));
+            Assert.Equal("Done.", Work(PathOf("clips"), PathOf("Show.S01")));
 
             Assert.Contains("subtitles", Identify(PathOf("clips [MetaFox]/text.mkv")));
             Assert.Contains("audio", Identify(PathOf("clips [MetaFox]/sound.mka")));
+            Assert.Contains("subtitles", Identify(PathOf("Show.S01 [MetaFox]/episode.mkv")));
         }
 
         [Fact]
@@ -140,6 +143,10 @@ namespace MetaFoxGui.Tests
             string json = Run("mkvmerge", "-J \"" + PathOf("part1_MetaFox.mkv") + "\"");
             Assert.Contains("\"duration\": 29", json);
             Assert.Contains("SubRip", json);
+
+            // Transport streams go through dsmux, then mkvmerge appends the later clips.
+            Assert.Equal("Done.", Work(Mkv("clip1.m2ts"), Mkv("clip2.m2ts", 2)));
+            Assert.Contains("\"duration\": 29", Run("mkvmerge", "-J \"" + PathOf("clip1.mkv") + "\""));
         }
 
         [Fact]
@@ -222,10 +229,32 @@ namespace MetaFoxGui.Tests
                 }));
 
             Assert.True(muxFailed.WaitOne(20000));
-            Run("sh", "-c \": > '" + PathOf("pipe.srt") + "'\"");
+            bool ended = work.Wait(10000);
+            // The stand-in's own mkvmerge still waits for a writer.
+            Run("timeout", "5 sh -c \": > '" + PathOf("pipe.srt") + "'\"");
 
+            Assert.True(ended, "dsmux was not killed");
             Assert.Equal("Failed: pipe.srt", await work);
             Assert.False(File.Exists(PathOf("pipe.mkv")));
+        }
+
+        [Fact]
+        public void ToolsThatCannotRunReturnMinusOne()
+        {
+            var job = new InputHandler(Srt("text.srt")) {OutputDir = Dir};
+            Settings.Default["TempDirectory"] = PathOf("missing/");
+            Assert.Equal(-1, new MKVMerge(job, true).Start());
+
+            string dsmux = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sources", "dsmux.exe");
+            File.Move(dsmux, dsmux + ".off");
+            try
+            {
+                Assert.Equal(-1, new DSmux(job).Start());
+            }
+            finally
+            {
+                File.Move(dsmux + ".off", dsmux);
+            }
         }
 
         [Fact]
