@@ -13,19 +13,14 @@ namespace MetaFoxGui
         /// </summary>
         public override string GetIndexFile(string discPath)
         {
-            System.IO.FileStream fs = null;
-
-            string[] s = System.IO.Directory.GetFiles(discPath);
+            string[] s = Directory.GetFiles(discPath);
             var indexList = new List<int>();
-            string hex;
 
             foreach (string file in s)
             {
-                using (fs = File.OpenRead(file))
+                using (FileStream fs = File.OpenRead(file))
                 {
-                    hex = GetHexString(fs, 0x56, 4);
-
-                    indexList.Add(Convert.ToInt32(hex, 16));
+                    indexList.Add(GetHexInteger(fs, 0x56, 4));
                 }
             }
 
@@ -48,8 +43,8 @@ namespace MetaFoxGui
             {
                 // Five ASCII bytes at 0x46 name the clip, which is looked up in STREAM two folders
                 // above the index file.
-                string hex = GetHexString(fs, 0x46, 5, true);
-                return Directory.GetParent(Directory.GetParent(indexFile).ToString()) + @"\STREAM\" + hex + ".m2ts";
+                string clipName = GetHexString(fs, 0x46, 5, true);
+                return Directory.GetParent(Directory.GetParent(indexFile).ToString()) + @"\STREAM\" + clipName + ".m2ts";
             }
         }
 
@@ -67,13 +62,13 @@ namespace MetaFoxGui
                 {
                     // Every byte offset from 90 on is tested, so any 00010000 pattern counts as a
                     // mark.
-                    for (int rawdata = 90; rawdata < fs.Length; rawdata++)
+                    for (int offset = 90; offset < fs.Length; offset++)
                     {
-                        if (GetHexString(fs, rawdata, 4) == magicKey)
+                        if (GetHexString(fs, offset, 4) == magicKey)
                         {
                             // The next 4 bytes count 45 kHz ticks: 0x0002BF20 = 180000 / 45000 = 4
                             // s.
-                            float totalSeconds = Convert.ToInt32(GetHexString(fs, rawdata + 4, 4), 16) / 45000.0f;
+                            float totalSeconds = GetHexInteger(fs, offset + 4, 4) / 45000.0f;
 
                             // A positive first mark is subtracted from every mark so the chapters
                             // start at zero.

@@ -14,11 +14,11 @@ namespace MetaFoxGui
         /// Reads byteCount bytes at an absolute byte offset as uppercase hex in file order, or as
         /// ASCII; bytes past the end of the file stay zero.
         /// </summary>
-        protected string GetHexString(FileStream fs, int bitPosition, int byteCount, bool returnAsAscii = false)
+        protected string GetHexString(FileStream fs, int bytePosition, int byteCount, bool returnAsAscii = false)
             {
                 byte[] b = new byte[byteCount];
                 string hex = string.Empty;
-                fs.Seek(bitPosition, SeekOrigin.Begin);
+                fs.Seek(bytePosition, SeekOrigin.Begin);
                 fs.Read(b, 0, byteCount);
 
                 if (returnAsAscii)
@@ -30,9 +30,9 @@ namespace MetaFoxGui
                 return hex;
             }
 
-        protected int GetHexInteger(FileStream fs, int bitPosition, int byteCount)
+        protected int GetHexInteger(FileStream fs, int bytePosition, int byteCount)
             {
-                return Convert.ToInt32(GetHexString(fs, bitPosition, byteCount), 16);
+                return Convert.ToInt32(GetHexString(fs, bytePosition, byteCount), 16);
             }
 
         /// <summary>
