@@ -273,8 +273,8 @@ namespace MetaFoxGui
 
                     while (!process.HasExited)
                     {
-                        String file = process.StandardOutput.ReadToEnd();
-                        if (file.Contains("video") || file.Contains("audio"))
+                        String message = process.StandardOutput.ReadToEnd();
+                        if (message.Contains("video") || message.Contains("audio"))
                         {
                             arguments[i] = string.Format("--compression\" \"0:none\" \"{0}",
                                                          arguments[i]);
